@@ -27,7 +27,7 @@ namespace System.DirectoryServices
             string dn = Regex.Replace(path, "^LDAP://", "", RegexOptions.IgnoreCase);
 
             directory = XDocument.Load(directoryFile);
-            element = directory.Root.Elements("Entry").FirstOrDefault(e => SameText((string)e.Attribute("DN"), dn));
+            element = FindEntry(directory, dn);
 
             if (element == null)
             {
@@ -83,6 +83,11 @@ namespace System.DirectoryServices
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
 
+        internal static XElement FindEntry(XDocument directory, string dn)
+        {
+            return directory.Root.Elements("Entry").FirstOrDefault(e => SameText((string)e.Attribute("DN"), dn));
+        }
+
         internal static XAttribute FindAttribute(XElement element, string name)
         {
             return element.Attributes().FirstOrDefault(a => SameText(a.Name.LocalName, name));
@@ -117,7 +122,7 @@ namespace System.DirectoryServices
         {
             string dn = name + "," + parent.DN;
 
-            if (parent.directory.Root.Elements("Entry").Any(e => DirectoryEntry.SameText((string)e.Attribute("DN"), dn)))
+            if (DirectoryEntry.FindEntry(parent.directory, dn) != null)
             {
                 throw new COMException("The object already exists.", unchecked((int)0x80071392));
             }
@@ -191,7 +196,7 @@ namespace System.DirectoryServices
             }
 
             CaptureCollection names = filter.Groups["name"].Captures;
-            CaptureCollection values = filter.Groups["value"].Captures;
+            Regex[] patterns = filter.Groups["value"].Captures.Cast<Capture>().Select(c => ValuePattern(c.Value)).ToArray();
 
             foreach (XElement entry in SearchRoot.directory.Root.Elements("Entry"))
             {
@@ -202,7 +207,7 @@ namespace System.DirectoryServices
                 for (int i = 0; matches && i < names.Count; i++)
                 {
                     XAttribute attribute = DirectoryEntry.FindAttribute(entry, names[i].Value);
-                    matches = attribute != null && ValuePattern(values[i].Value).IsMatch(attribute.Value);
+                    matches = attribute != null && patterns[i].IsMatch(attribute.Value);
                 }
 
                 if (matches)
