@@ -30,8 +30,10 @@ namespace mod_com
             Console.ForegroundColor = ConsoleColor.Red;
             System.IO.TextWriter w = Console.Error;
 
+            // Flushed, not disposed: disposing would close the process's error stream, and a second
+            // message in the same run would then throw.
             w.WriteLine(msg);
-            w.Dispose();
+            w.Flush();
 
             Console.ForegroundColor = c;
         }
@@ -73,9 +75,9 @@ namespace mod_com
 
             // Seeding one character from each class first guarantees all three appear whatever the
             // loop draws. The total length is 3 + 17 = 20 characters.
-            passwordString += (char)NextRandom(random, 48, 57);  // one number
-            passwordString += (char)NextRandom(random, 65, 90);  // uppercase
-            passwordString += (char)NextRandom(random, 97, 122);  // lowercase
+            passwordString += (char)NextRandom(random, 48, 58);  // one number
+            passwordString += (char)NextRandom(random, 65, 91);  // uppercase
+            passwordString += (char)NextRandom(random, 97, 123);  // lowercase
 
             for (int i = 0; i < 17; i++)
             {
@@ -84,15 +86,15 @@ namespace mod_com
 
                 if (r == 1)
                 {
-                    passwordString += (char)NextRandom(random, 48, 57);  // another number
+                    passwordString += (char)NextRandom(random, 48, 58);  // another number
                 }
                 else if (r == 2)
                 {
-                    passwordString += (char)NextRandom(random, 65, 90);  // uppercase
+                    passwordString += (char)NextRandom(random, 65, 91);  // uppercase
                 }
                 else
                 {
-                    passwordString += (char)NextRandom(random, 97, 122);  // lowercase
+                    passwordString += (char)NextRandom(random, 97, 123);  // lowercase
                 }
             }
 
