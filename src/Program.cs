@@ -11,7 +11,7 @@ namespace mod_com
 {
     class Program
     {
-        private enum Commmands
+        private enum Commands
         {
             EUnknown,
             ERemove,
@@ -207,12 +207,12 @@ namespace mod_com
             String identity = null;
             String pwd = null;
 
-            Commmands theCommand;
+            Commands theCommand;
 
             switch (command)
             {
                 case cmdRemove:
-                    theCommand = Commmands.ERemove;
+                    theCommand = Commands.ERemove;
                     break;
 
                 case cmdSetIdentity:
@@ -222,7 +222,7 @@ namespace mod_com
                         Environment.Exit(1);
                     }
 
-                    theCommand = Commmands.ESetIdentity;
+                    theCommand = Commands.ESetIdentity;
 
                     identity = args[2];
                     // The check only requires a backslash. CreateAccountIfNotExist depends on it
@@ -242,7 +242,7 @@ namespace mod_com
                 default:
                     // This assignment only satisfies definite assignment, because the Exit below
                     // ends the process.
-                    theCommand = Commmands.EUnknown;
+                    theCommand = Commands.EUnknown;
                     PrintErrText(String.Format("Error: command '{0}' is not valid", command));
                     Environment.Exit(1);
                     break;
@@ -263,14 +263,14 @@ namespace mod_com
 
                     if (applicationName == (string)application.get_Value("Name"))
                     {
-                        if (theCommand == Commmands.ERemove)
+                        if (theCommand == Commands.ERemove)
                         {
                             // After removing the entry the loop breaks at once, so the shifted
                             // indexes are never read. The removal only takes effect with
                             // SaveChanges below.
                             applications.Remove(i);
                         }
-                        else if (theCommand == Commmands.ESetIdentity)
+                        else if (theCommand == Commands.ESetIdentity)
                         {
                             if (pwd == null)
                             {
