@@ -105,9 +105,9 @@ namespace mod_com
         {
             // Main has already rejected logins without a backslash, so index 1 exists. Anything
             // after a second backslash is ignored.
-            String[] spliText = aLogin.Split('\\');
-            String domain = spliText[0];
-            String userName = spliText[1];
+            String[] loginParts = aLogin.Split('\\');
+            String domain = loginParts[0];
+            String userName = loginParts[1];
             String principalName = userName + "@" + domain;
 
             String adsPath = "LDAP://CN=Users,DC=" + domain.Replace(".", ",DC=");
