@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Text;
 using COMAdmin;
 using System.Runtime.InteropServices;
@@ -250,8 +249,8 @@ namespace mod_com
 
             try
             {
-                COMAdmin.COMAdminCatalogClass catalog = new COMAdmin.COMAdminCatalogClass();
-                COMAdmin.COMAdminCatalogCollection applications = (COMAdmin.COMAdminCatalogCollection)catalog.GetCollection("Applications");
+                COMAdminCatalogClass catalog = new COMAdminCatalogClass();
+                COMAdminCatalogCollection applications = (COMAdminCatalogCollection)catalog.GetCollection("Applications");
 
                 applications.Populate();
 
@@ -259,7 +258,7 @@ namespace mod_com
 
                 for (int i = 0; i < applications.Count; i++)
                 {
-                    COMAdmin.COMAdminCatalogObject application = (COMAdmin.COMAdminCatalogObject)applications[i];
+                    COMAdminCatalogObject application = (COMAdminCatalogObject)applications[i];
 
                     if (applicationName == (string)application.get_Value("Name"))
                     {
