@@ -27,12 +27,11 @@ namespace mod_com
             ConsoleColor c = Console.ForegroundColor;
 
             Console.ForegroundColor = ConsoleColor.Red;
-            System.IO.TextWriter w = Console.Error;
 
             // Flushed, not disposed: disposing would close the process's error stream, and a second
             // message in the same run would then throw.
-            w.WriteLine(msg);
-            w.Flush();
+            Console.Error.WriteLine(msg);
+            Console.Error.Flush();
 
             Console.ForegroundColor = c;
         }
@@ -152,16 +151,13 @@ namespace mod_com
                                     aPwd = GeneratePassword();
                                 }
 
-                                Object[] setPassWordParams = new Object[1];
-                                setPassWordParams[0] = aPwd;
-
                                 // SetPassword needs the object to exist in the directory already,
                                 // which is why the earlier commits come first.
-                                account.Invoke("SetPassword", setPassWordParams);
+                                account.Invoke("SetPassword", aPwd);
                                 account.CommitChanges();
 
                                 // Enable the user by setting an appropriate value for the userAccountControl attribute.
-                                account.Properties["userAccountControl"][0] = (int)(0x0200 | 0x10000);
+                                account.Properties["userAccountControl"][0] = 0x0200 | 0x10000;
                                 account.CommitChanges();
                             }
                             catch (Exception e)
